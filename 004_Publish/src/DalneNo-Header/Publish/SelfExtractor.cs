@@ -114,7 +114,7 @@ internal static class SelfExtractor
                     if (name.Length == 0 || name.StartsWith("/") || name.Contains("\\") || name.Contains(":") || Array.Exists(name.Split('/'), delegate(string part)
                     { return part.Length == 0 || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ") || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0; }))
                         throw new InvalidDataException("Invalid archive entry.");
-                    string extractionPath = Path.GetFullPath(Path.Combine(staging, name.Replace('/', '\\')));
+                    string extractionPath = Path.GetFullPath(Path.Combine(staging, name.Replace('/', Path.DirectorySeparatorChar)));
                     if (!extractionPath.StartsWith(boundary, StringComparison.OrdinalIgnoreCase) || !target.Add(extractionPath)) throw new InvalidDataException("Invalid or duplicate archive entry.");
                 }
                 if (!target.Contains(Path.Combine(staging, "DalneNo.exe")) || !target.Contains(Path.Combine(staging, "app", "dalneno.exe"))) throw new InvalidDataException("The DalneNo launcher or application is missing.");
@@ -124,7 +124,7 @@ internal static class SelfExtractor
                     int index = 0;
                     foreach (var entry in archive.Entries)
                     {
-                        string filePath = Path.Combine(staging, entry.FullName.Replace('/', '\\'));
+                        string filePath = Path.Combine(staging, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                         using (var input = entry.Open())
                         using (var output = new FileStream(filePath, FileMode.CreateNew)) input.CopyTo(output);

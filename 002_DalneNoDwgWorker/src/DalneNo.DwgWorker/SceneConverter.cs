@@ -81,10 +81,10 @@ internal sealed class SceneConverter
                     WritePolyline(entity, new[] { Point(line.StartPoint), Point(line.EndPoint) }, false);
                     break;
                 case Ray ray:
-                    _writer.WriteInfiniteLine(Point(ray.StartPoint), Point(ray.Direction), semiInfinite: true, Layer(entity), Color(entity));
+                    _writer.WriteInfiniteLine(Point(ray.StartPoint), Point(ray.Direction), ray: true, Layer(entity), Color(entity));
                     break;
                 case XLine xline:
-                    _writer.WriteInfiniteLine(Point(xline.FirstPoint), Point(xline.Direction), semiInfinite: false, Layer(entity), Color(entity));
+                    _writer.WriteInfiniteLine(Point(xline.FirstPoint), Point(xline.Direction), ray: false, Layer(entity), Color(entity));
                     break;
                 case LwPolyline polyline:
                     var points = new List<ScenePoint>();
@@ -191,7 +191,7 @@ internal sealed class SceneConverter
                     }
                     break;
                 case Solid solid:
-                    WritePolygon(entity, solid.FirstCorner, solid.SecondCorner, solid.ThirdCorner, solid.FourthCorner);
+                    WritePolygon(entity, solid.FirstCorner, solid.SecondCorner, solid.FourthCorner, solid.ThirdCorner);
                     break;
                 case Face3D face:
                     WritePolygon(entity, face.FirstCorner, face.SecondCorner, face.ThirdCorner, face.FourthCorner);

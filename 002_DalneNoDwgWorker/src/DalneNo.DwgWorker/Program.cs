@@ -4,12 +4,10 @@ using System.Dynamic;
 using System.IO;
 using System.Text;
 using ACadSharp;
-using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
-using ACadSharp.Tables.Collections;
 
 namespace DalneNo.DwgWorker
 {
