@@ -89,12 +89,9 @@ namespace ACadSharp
             }
         }
 
-        internal Color(int rgb)
+        internal static Color FromTrueColor(int rgb)
         {
-            Index = -1;
-            R = (byte)(rgb >> 16);
-            G = (byte)(rgb >> 8);
-            B = (byte)rgb;
+            return new Color { Index = -1, R = (byte)(rgb >> 16), G = (byte)(rgb >> 8), B = (byte)rgb };
         }
 
         internal short Index { get; private set; }

@@ -93,7 +93,7 @@ namespace ACadSharp.IO
             foreach (JsonElement item in root.GetProperty("layers").EnumerateArray())
             {
                 int index = Int(item, "colorIndex");
-                var color = index == 256 ? new Color(Int(item, "color")) : new Color((short)index);
+                var color = index == 256 ? Color.FromTrueColor(Int(item, "color")) : new Color((short)index);
                 _layers[Text(item, "name")] = new Layer { Name = Text(item, "name"), Color = color };
             }
             var blocks = root.GetProperty("blocks").EnumerateArray().ToList();
@@ -172,7 +172,7 @@ namespace ACadSharp.IO
                     _blocks.TryGetValue(Text(e, "name"), out block);
                     entity = new Insert
                     {
-                        Block = block ?? new BlockRecord { Name = Text(e, "name"), Entities = new List<Entity>() },
+                        Block = block,
                         InsertPoint = Xyz(e, "insertionPoint"), Rotation = Number(e, "rotation"),
                         Scale = new XYZ(Number(e, "xScale"), Number(e, "yScale"), Number(e, "zScale")),
                         Attributes = Items(e, "attribs").Select(Attribute).ToList()
@@ -240,22 +240,25 @@ namespace ACadSharp.IO
                     entity = new UnknownEntity();
                     break;
             }
-            entity.ObjectName = type;
-            entity.IsInvisible = e.TryGetProperty("isVisible", out JsonElement visible) && visible.ValueKind == JsonValueKind.False;
-            Layer layer;
-            entity.Layer = _layers.TryGetValue(Text(e, "layer"), out layer) ? layer : new Layer { Name = Text(e, "layer"), Color = new Color(7) };
-            entity.Color = e.TryGetProperty("color", out JsonElement rgb) ? new Color(rgb.GetInt32()) : new Color((short)Int(e, "colorIndex"));
-            return entity;
+            return Dress(entity, e, type);
         }
 
         private AttributeEntity Attribute(JsonElement e)
         {
             JsonElement text = e.GetProperty("text");
             var attribute = new AttributeEntity { Value = Text(text, "text"), InsertPoint = Xyz(text, "startPoint"), Height = Number(text, "textHeight"), Rotation = Number(text, "rotation") };
-            attribute.ObjectName = "ATTRIB";
-            attribute.Layer = _layers.TryGetValue(Text(e, "layer"), out Layer layer) ? layer : null;
-            attribute.Color = e.TryGetProperty("color", out JsonElement rgb) ? new Color(rgb.GetInt32()) : new Color((short)Int(e, "colorIndex"));
-            return attribute;
+            return Dress(attribute, e, "ATTRIB");
+        }
+
+        /// <summary>Sets what every entity has: its DWG type name, visibility, layer and colour.</summary>
+        private T Dress<T>(T entity, JsonElement e, string type) where T : Entity
+        {
+            entity.ObjectName = type;
+            entity.IsInvisible = e.TryGetProperty("isVisible", out JsonElement visible) && visible.ValueKind == JsonValueKind.False;
+            Layer layer;
+            entity.Layer = _layers.TryGetValue(Text(e, "layer"), out layer) ? layer : new Layer { Name = Text(e, "layer"), Color = new Color(7) };
+            entity.Color = e.TryGetProperty("color", out JsonElement rgb) ? Color.FromTrueColor(rgb.GetInt32()) : new Color((short)Int(e, "colorIndex"));
+            return entity;
         }
 
         private static IEnumerable<Entity> Boundary(JsonElement path)
