@@ -34,6 +34,16 @@ namespace ACadSharp.Entities
             return (Entity)MemberwiseClone();
         }
 
+        internal static List<Entity> Place(IEnumerable<Entity> entities, Placement placement)
+        {
+            return entities.Select(delegate(Entity entity)
+            {
+                var copy = entity.Copy();
+                copy.Transform(placement);
+                return copy;
+            }).ToList();
+        }
+
         internal static List<XYZ> Map(IEnumerable<XYZ> points, Placement placement)
         {
             return points.Select(placement.Point).ToList();
@@ -403,15 +413,7 @@ namespace ACadSharp.Entities
         /// <summary>The block's entities placed as this insert places them; a nested insert stays an insert.</summary>
         public List<Entity> Explode()
         {
-            var placement = new Placement(Block.BasePoint, InsertPoint, Scale, Rotation);
-            var exploded = new List<Entity>();
-            foreach (var entity in Block.Entities)
-            {
-                var copy = entity.Copy();
-                copy.Transform(placement);
-                exploded.Add(copy);
-            }
-            return exploded;
+            return Place(Block.Entities, new Placement(Block.BasePoint, InsertPoint, Scale, Rotation));
         }
 
         internal override void Transform(Placement placement)
@@ -440,12 +442,7 @@ namespace ACadSharp.Entities
 
         internal override void Transform(Placement placement)
         {
-            Boundary = Boundary.Select(delegate(Entity edge)
-            {
-                var copy = edge.Copy();
-                copy.Transform(placement);
-                return copy;
-            }).ToList();
+            Boundary = Place(Boundary, placement);
         }
     }
 
