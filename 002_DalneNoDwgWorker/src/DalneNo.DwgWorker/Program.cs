@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.IO;
 using System.Text;
 using ACadSharp;
-using ACadSharp.Entities;
 using ACadSharp.IO;
-using ACadSharp.Objects;
-using ACadSharp.Tables;
 
 namespace DalneNo.DwgWorker
 {
