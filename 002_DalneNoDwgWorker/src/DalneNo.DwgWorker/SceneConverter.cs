@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
@@ -386,6 +387,6 @@ internal sealed class SceneConverter
 
     private ScenePoint Point(XYZ point) { if (Math.Abs(point.Z) > 1e-7) _projected3d = true; return new ScenePoint(point.X, point.Y, point.Z); }
     private string Layer(Entity entity) { return entity.Layer is not null && !string.IsNullOrWhiteSpace(entity.Layer.Name) ? entity.Layer.Name : "0"; }
-    private string Color(Entity entity) { try { var color = entity.GetActiveColor(); return string.Format(global::System.Globalization.CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", color.R, color.G, color.B); } catch { return "#FFFFFF"; } }
+    private string Color(Entity entity) { try { var color = entity.GetActiveColor(); return string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", color.R, color.G, color.B); } catch { return "#FFFFFF"; } }
     private void Skip(string name) { _skipped.TryGetValue(name, out var count); _skipped[name] = count + 1; }
 }
